@@ -3,7 +3,6 @@ using RoR2.Networking;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
 
 namespace ClientPredictedProjectiles
 {
