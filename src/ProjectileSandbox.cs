@@ -765,6 +765,44 @@ namespace ClientPredictedProjectiles
         {
             private static readonly FieldInfo sharedMessageField = AccessTools.Field(typeof(RoR2.Audio.PointSoundManager), "sharedMessage");
             private static readonly FieldInfo channelField = AccessTools.Field(typeof(RoR2.Audio.PointSoundManager), "channel");
+
+            /// <summary>
+            /// A client's local copy plays its sound without sending it; the host skips the owner who already
+            /// played it.
+            /// </summary>
+            private static bool Prefix(RoR2.Audio.NetworkSoundEventIndex networkSoundEventIndex, Vector3 position)
+            {
+                if (Blocking)
+                {
+                    RoR2.Audio.PointSoundManager.EmitSoundLocal(networkSoundEventIndex, position);
+
+                    return false;
+                }
+
+                NetworkConnection excluded = NetworkServer.active ? EchoSuppression.CurrentExcludedConnection : null;
+
+                if (excluded == null)
+                {
+                    return true;
+                }
+
+                RoR2.Audio.PointSoundManager.EmitSoundMessage message = (RoR2.Audio.PointSoundManager.EmitSoundMessage)sharedMessageField.GetValue(null);
+                message.soundIndex = networkSoundEventIndex;
+                message.position = position;
+                int channel = ((QosChannelIndex)channelField.GetValue(null)).intVal;
+
+                foreach (NetworkConnection connection in NetworkServer.connections)
+                {
+                    if (connection != null && connection.isReady && connection != excluded)
+                    {
+                        connection.SendByChannel(RoR2.Audio.PointSoundManager.msgType, message, channel);
+                    }
+                }
+
+                RoR2.Audio.PointSoundManager.EmitSoundLocal(networkSoundEventIndex, position);
+
+                return false;
+            }
         }
 
         [HarmonyPatch]
