@@ -135,18 +135,15 @@ namespace RoR2.Projectile
         private class PredictionManager
         {
             private readonly Dictionary<ushort, ProjectileController> predictions = new Dictionary<ushort, ProjectileController>();
-            private ushort lastPredictionId;
 
+            /// <summary>Takes the lowest free id, so a released id is used again by the next shot.</summary>
             public ushort RegisterPrediction(ProjectileController predictedProjectile)
             {
-                do
-                {
-                    lastPredictionId++;
-                }
-                while (lastPredictionId == 0 || predictions.ContainsKey(lastPredictionId));
-                predictions[lastPredictionId] = predictedProjectile;
-                predictedProjectile.predictionId = lastPredictionId;
-                return lastPredictionId;
+                ushort predictionId = 1;
+                while (predictions.ContainsKey(predictionId)) predictionId++;
+                predictions[predictionId] = predictedProjectile;
+                predictedProjectile.predictionId = predictionId;
+                return predictionId;
             }
 
             public void ReleasePredictionId(ushort predictionId) => predictions.Remove(predictionId);
