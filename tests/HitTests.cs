@@ -70,8 +70,9 @@ namespace ClientPredictedProjectiles.Tests
         public void ALocalExplosionPlaysItsSoundWithoutSendingIt()
         {
             Session session = Sessions.Default;
+            // The client's rocket explodes at the dummy; the host plays its own replay of it, not the client's.
             Assert.Equal(1, Session.Count(session.Client, "[game] sound Explosion at (0.00, 1.00, 13.70)"));
-            Assert.DoesNotContain("has no handler", session.Host);
+            Assert.Equal(1, Session.Count(session.Host, "[game] sound Explosion at (0.00, 1.00, 13.70)"));
         }
 
         [Fact]

@@ -164,7 +164,6 @@ namespace UnityEngine.Networking
         }
 
         public NetworkConnection connection { get; private set; }
-        public bool isConnected => connection != null && connection.isConnected;
 
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
 
@@ -199,18 +198,11 @@ namespace UnityEngine.Networking
         public NetworkClient client;
     }
 
-    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    public struct NetworkInstanceId
     {
         public NetworkInstanceId(uint value) { Value = value; }
 
         public uint Value { get; }
-
-        public bool Equals(NetworkInstanceId other) => Value == other.Value;
-        public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
-        public override int GetHashCode() => (int)Value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
-        public override string ToString() => Value.ToString();
     }
 
     /// <summary>Spawnable prefabs, registered in the same order on every peer, and the objects this peer has by net id.</summary>
@@ -238,7 +230,7 @@ namespace UnityEngine.Networking
         public NetworkConnection clientAuthorityOwner { get; internal set; }
 
         /// <summary>Scene objects get the same fixed id on every peer; spawned objects get theirs from the server.</summary>
-        public void SetNetId(uint value)
+        internal void SetNetId(uint value)
         {
             netId = new NetworkInstanceId(value);
             ClientScene.objects[value] = this;

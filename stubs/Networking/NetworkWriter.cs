@@ -2,7 +2,6 @@
 // uint32, Vector3 and Quaternion, and the message frame (payload size, message type, payload).
 using System;
 using System.Buffers.Binary;
-using System.Text;
 
 namespace UnityEngine.Networking
 {
@@ -34,13 +33,6 @@ namespace UnityEngine.Networking
         public void Write(uint value) => BinaryPrimitives.WriteUInt32LittleEndian(Take(4), value);
         public void Write(float value) => BinaryPrimitives.WriteSingleLittleEndian(Take(4), value);
         public void Write(double value) => BinaryPrimitives.WriteDoubleLittleEndian(Take(8), value);
-
-        public void Write(string value)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
-            Write((ushort)bytes.Length);
-            bytes.CopyTo(Take(bytes.Length));
-        }
 
         public void Write(Vector3 value)
         {
@@ -116,13 +108,11 @@ namespace UnityEngine.Networking
 
         public byte ReadByte() => Take(1)[0];
         public bool ReadBoolean() => ReadByte() != 0;
-        public short ReadInt16() => BinaryPrimitives.ReadInt16LittleEndian(Take(2));
         public ushort ReadUInt16() => BinaryPrimitives.ReadUInt16LittleEndian(Take(2));
         public int ReadInt32() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
         public uint ReadUInt32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
         public float ReadSingle() => BinaryPrimitives.ReadSingleLittleEndian(Take(4));
         public double ReadDouble() => BinaryPrimitives.ReadDoubleLittleEndian(Take(8));
-        public string ReadString() => Encoding.UTF8.GetString(Take(ReadUInt16()));
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
 

@@ -144,7 +144,7 @@ namespace RoR2.Audio
         Explosion,
     }
 
-    /// <summary>Sounds at a point: a server sends them to every ready client and plays them itself.</summary>
+    /// <summary>Sounds at a point play locally; a server sends them to every ready client, a client to the server.</summary>
     public static class PointSoundManager
     {
         public const short msgType = 53;
@@ -156,7 +156,8 @@ namespace RoR2.Audio
         {
             sharedMessage.soundIndex = networkSoundEventIndex;
             sharedMessage.position = position;
-            NetworkServer.SendByChannelToAll(msgType, sharedMessage, channel.intVal);
+            if (NetworkServer.active) NetworkServer.SendByChannelToAll(msgType, sharedMessage, channel.intVal);
+            else NetworkManager.singleton.client?.connection?.SendByChannel(msgType, sharedMessage, channel.intVal);
             EmitSoundLocal(networkSoundEventIndex, position);
         }
 
@@ -168,6 +169,16 @@ namespace RoR2.Audio
             EmitSoundLocal(msg.soundIndex, msg.position);
         }
 
+        /// <summary>A client's sound plays on the server and goes on to every other client.</summary>
+        private static void HandleEmitSoundServer(NetworkMessage netMsg)
+        {
+            EmitSoundMessage msg = netMsg.ReadMessage<EmitSoundMessage>();
+            EmitSoundLocal(msg.soundIndex, msg.position);
+            foreach (NetworkConnection conn in NetworkServer.connections.ToArray())
+                if (conn.isReady && conn != netMsg.conn) conn.SendByChannel(msgType, msg, channel.intVal);
+        }
+
+        internal static void RegisterServerHandlers() => NetworkServer.RegisterHandler(msgType, HandleEmitSoundServer);
         internal static void RegisterClientHandlers(NetworkClient client) => client.RegisterHandler(msgType, HandleEmitSound);
 
         public sealed class EmitSoundMessage : MessageBase

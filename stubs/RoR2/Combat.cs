@@ -69,7 +69,6 @@ namespace RoR2
 
     public class CharacterMaster : MonoBehaviour
     {
-        public GameObject bodyPrefab;
     }
 
     public class HurtBox : MonoBehaviour

@@ -18,9 +18,7 @@ namespace RoR2
             GameObject playerBody = Body("PlayerBody", 200f);
             GameObject dummyBody = Body("DummyBody", 1000f);
             BodyCatalog.allBodyPrefabs = new[] { playerBody, dummyBody };
-            CharacterMaster master = new GameObject("PlayerMaster", true).AddComponent<CharacterMaster>();
-            master.bodyPrefab = playerBody;
-            MasterCatalog.allMasters = new[] { master };
+            MasterCatalog.allMasters = new[] { new GameObject("PlayerMaster", true).AddComponent<CharacterMaster>() };
 
             GameObject rocket = Projectile("Rocket", 40f, 5f, false);
             rocket.AddComponent<ProjectileImpactExplosion>();

@@ -36,6 +36,7 @@ namespace RoR2.Networking
             ProjectileManager.RegisterServerHandlers();
             OverlapAttack.RegisterServerHandlers();
             EffectManager.RegisterServerHandlers();
+            PointSoundManager.RegisterServerHandlers();
             RttManager.RegisterHandlers(NetworkServer.RegisterHandler);
             NetworkServer.onDisconnect += OnServerDisconnect;
             onStartServerGlobal?.Invoke();

@@ -9,7 +9,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogWarning(object message, Object context) => Write("Warning", message);
         public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args));
-        public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Error", exception);
 
         private static void Write(string level, object message) => Console.WriteLine($"[{level,-7}: Unity Log] {message}");

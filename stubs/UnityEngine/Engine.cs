@@ -15,9 +15,9 @@ namespace UnityEngine
         private static int nextOrder;
 
         /// <summary>Called at the start of each step to deliver network messages that are due.</summary>
-        public static event Action deliverMessages;
+        internal static event Action deliverMessages;
         /// <summary>Called after Start and before the components' FixedUpdate (RoR2Application.onFixedUpdate).</summary>
-        public static event Action beforeFixedUpdate;
+        internal static event Action beforeFixedUpdate;
 
         /// <summary>One fixed step, in the order the engine runs it.</summary>
         public static void Step()
@@ -63,7 +63,7 @@ namespace UnityEngine
         }
 
         /// <summary>Invokes a message on a component by name, any visibility; an exception is logged, as Unity does.</summary>
-        public static void SendMessage(Component component, string message, params object[] args)
+        internal static void SendMessage(Component component, string message, params object[] args)
         {
             MethodInfo method = FindMessage(component.GetType(), message);
             if (method == null) return;

@@ -49,7 +49,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public GameObject gameObject => this;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 

@@ -28,7 +28,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public struct ContactPoint
@@ -49,7 +48,6 @@ namespace UnityEngine
 
         /// <summary>The other object's collider.</summary>
         public Collider collider { get; }
-        public GameObject gameObject => collider.gameObject;
         public int contactCount => 1;
         public ContactPoint GetContact(int index) => contact;
     }
@@ -115,7 +113,6 @@ namespace UnityEngine
     public sealed class CapsuleCollider : Collider
     {
         public float radius = 0.5f;
-        public float height = 2f;
 
         internal override float sweepRadius => radius * MaxScale;
         public override Vector3 ClosestPoint(Vector3 position) => SphereCollider.SphereClosestPoint(worldCenter, sweepRadius, position);
