@@ -500,10 +500,13 @@ namespace RoR2.Projectile
     /// <summary>Deploys a beacon where it lands, through a service that exists only on the server.</summary>
     public class ProjectileBeaconDeployer : MonoBehaviour, IProjectileImpactBehavior
     {
+        private bool deployed;
+
         public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
         {
-            if (!NetworkServer.active) return;
+            if (!NetworkServer.active || deployed) return;
             BeaconService.instance.Deploy(transform.position);
+            deployed = true;
             Object.Destroy(gameObject);
         }
     }
