@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

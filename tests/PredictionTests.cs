@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -7,21 +8,26 @@ using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace ClientPredictedProjectiles.Tests
 {
     public class PredictionTests
     {
-        /// <summary>Fires a rocket from the client's body towards the dummy and returns its prediction.</summary>
-        private static ProjectileController FireRocket()
+        /// <summary>Connects as a client to a modded host and fires a rocket from its body towards the dummy.</summary>
+        private static IDisposable FireRocket(out RawPeer host, out ProjectileController prediction)
         {
+            IDisposable session = InProcess.Client(out host);
+            HandshakeTests.SendWelcome(host);
+            InProcess.Pump();
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo
             {
                 projectilePrefab = InProcess.Prefab("Rocket"), position = new Vector3(0f, 1f, 1.5f), rotation = Quaternion.identity,
                 owner = InProcess.Find("ClientBody"), damage = 20f,
             });
             InProcess.Step(1);
-            return Engine.Live<ProjectileController>().Single(c => c.isPrediction);
+            prediction = Engine.Live<ProjectileController>().Single(c => c.isPrediction);
+            return session;
         }
 
         private static Dictionary<ushort, ProjectileController> Predictions() =>
@@ -83,11 +89,8 @@ namespace ClientPredictedProjectiles.Tests
         [Fact]
         public void TheGhostBlendsAfterFiveDivergedStepsNotFour()
         {
-            using (InProcess.Client(out RawPeer host))
+            using (FireRocket(out _, out ProjectileController prediction))
             {
-                HandshakeTests.SendWelcome(host);
-                InProcess.Pump();
-                ProjectileController prediction = FireRocket();
                 prediction.GetComponent<Rigidbody>().velocity = Vector3.zero;
                 ProjectileGhostController ghost = prediction.ghost;
                 GameObject authority = new GameObject("TestHostCopy");
@@ -136,11 +139,8 @@ namespace ClientPredictedProjectiles.Tests
         [Fact]
         public void PairingNeedsTheSameOwnerAndPrefab()
         {
-            using (InProcess.Client(out RawPeer host))
+            using (FireRocket(out RawPeer host, out ProjectileController prediction))
             {
-                HandshakeTests.SendWelcome(host);
-                InProcess.Pump();
-                ProjectileController prediction = FireRocket();
                 ProjectileGhostController ghost = prediction.ghost;
                 void Spawn(uint netId, int asset, uint owner) => host.Send(3, w =>
                 {
@@ -168,11 +168,8 @@ namespace ClientPredictedProjectiles.Tests
         [Fact]
         public void ARecordNeverMatchedExpiresAndGivesItsIdBack()
         {
-            using (InProcess.Client(out RawPeer host))
+            using (FireRocket(out _, out ProjectileController prediction))
             {
-                HandshakeTests.SendWelcome(host);
-                InProcess.Pump();
-                ProjectileController prediction = FireRocket();
                 ushort id = prediction.predictionId;
                 InProcess.Step(50);
                 Assert.False(prediction); // it ended at the dummy
