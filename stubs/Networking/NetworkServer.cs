@@ -28,7 +28,7 @@ namespace UnityEngine.Networking
         internal static event Action<NetworkConnection> onConnect, onDisconnect;
 
         /// <summary>Starts listening; the handler table starts empty.</summary>
-        public static bool Listen(int port)
+        public static void Listen(int port)
         {
             handlers.Clear();
             listener = new TcpListener(IPAddress.Loopback, port);
@@ -49,7 +49,6 @@ namespace UnityEngine.Networking
             }) { IsBackground = true }.Start();
             active = true;
             Engine.deliverMessages += Poll;
-            return true;
         }
 
         public static void Shutdown()

@@ -25,6 +25,7 @@ namespace RoR2
             Engine.beforeFixedUpdate += RoR2Application.RaiseFixedUpdate;
             new GameObject("NetworkManager").AddComponent<NetworkManagerSystem>();
             Content.Build();
+            NetworkServer.onConnect += conn => Content.clientBody.GetComponent<NetworkIdentity>().clientAuthorityOwner = conn;
             Chainloader.Load(plugins);
             RoR2Application.RaiseLoad();
         }
@@ -35,7 +36,6 @@ namespace RoR2
             Content.hostBody.GetComponent<NetworkIdentity>().hasAuthority = true;
             Content.clientBody.GetComponent<NetworkIdentity>().hasAuthority = false;
             if (!BeaconService.instance) new GameObject("BeaconService").AddComponent<BeaconService>();
-            NetworkServer.onConnect += conn => Content.clientBody.GetComponent<NetworkIdentity>().clientAuthorityOwner = conn;
             NetworkManagerSystem.singleton.StartServer(port);
         }
 
