@@ -68,7 +68,7 @@ namespace UnityEngine.Networking
                     Debug.Log($"[net] message type {msgType} has no handler; dropped");
                     continue;
                 }
-                NetworkMessage message = new NetworkMessage { msgType = msgType, conn = this, reader = new NetworkReader(frame.AsSpan(4).ToArray()) };
+                NetworkMessage message = new NetworkMessage { conn = this, reader = new NetworkReader(frame.AsSpan(4).ToArray()) };
                 try
                 {
                     handler(message);

@@ -136,7 +136,6 @@ namespace UnityEngine.Networking
 
     public sealed class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
         /// <summary>Covers this message's payload only.</summary>
         public NetworkReader reader;

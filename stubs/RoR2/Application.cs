@@ -144,7 +144,7 @@ namespace RoR2.Audio
         Explosion,
     }
 
-    /// <summary>Sounds at a point play locally; a server sends them to every ready client, a client to the server.</summary>
+    /// <summary>The server's sounds at a point: sent to every ready client and played locally; off the server, nothing.</summary>
     public static class PointSoundManager
     {
         public const short msgType = 53;
@@ -154,10 +154,10 @@ namespace RoR2.Audio
 
         public static void EmitSoundServer(NetworkSoundEventIndex networkSoundEventIndex, Vector3 position)
         {
+            if (!NetworkServer.active) return;
             sharedMessage.soundIndex = networkSoundEventIndex;
             sharedMessage.position = position;
-            if (NetworkServer.active) NetworkServer.SendByChannelToAll(msgType, sharedMessage, channel.intVal);
-            else NetworkManager.singleton.client?.connection?.SendByChannel(msgType, sharedMessage, channel.intVal);
+            NetworkServer.SendByChannelToAll(msgType, sharedMessage, channel.intVal);
             EmitSoundLocal(networkSoundEventIndex, position);
         }
 
@@ -169,16 +169,6 @@ namespace RoR2.Audio
             EmitSoundLocal(msg.soundIndex, msg.position);
         }
 
-        /// <summary>A client's sound plays on the server and goes on to every other client.</summary>
-        private static void HandleEmitSoundServer(NetworkMessage netMsg)
-        {
-            EmitSoundMessage msg = netMsg.ReadMessage<EmitSoundMessage>();
-            EmitSoundLocal(msg.soundIndex, msg.position);
-            foreach (NetworkConnection conn in NetworkServer.connections.ToArray())
-                if (conn.isReady && conn != netMsg.conn) conn.SendByChannel(msgType, msg, channel.intVal);
-        }
-
-        internal static void RegisterServerHandlers() => NetworkServer.RegisterHandler(msgType, HandleEmitSoundServer);
         internal static void RegisterClientHandlers(NetworkClient client) => client.RegisterHandler(msgType, HandleEmitSound);
 
         public sealed class EmitSoundMessage : MessageBase

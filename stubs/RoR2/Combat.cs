@@ -10,7 +10,6 @@ namespace RoR2
     public class DamageInfo
     {
         public GameObject attacker;
-        public GameObject inflictor;
         public float damage;
         public Vector3 position;
         public Vector3 force;
@@ -57,7 +56,6 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
     }
@@ -130,7 +128,6 @@ namespace RoR2
     public class BlastAttack
     {
         public GameObject attacker;
-        public GameObject inflictor;
         public Vector3 position;
         public float radius;
         public float baseDamage;
@@ -158,7 +155,7 @@ namespace RoR2
             foreach (HitPoint hit in hitPoints)
                 hit.hurtBox.healthComponent.TakeDamage(new DamageInfo
                 {
-                    attacker = attacker, inflictor = inflictor, damage = baseDamage, position = hit.hitPosition, force = hit.hitNormal,
+                    attacker = attacker, damage = baseDamage, position = hit.hitPosition, force = hit.hitNormal,
                 });
             if (impactEffect != EffectIndex.Invalid)
                 foreach (HitPoint hit in hitPoints)
@@ -191,7 +188,6 @@ namespace RoR2
         private const short MsgOverlapAttackHits = 51;
 
         public GameObject attacker;
-        public GameObject inflictor;
         public HitBoxGroup hitBoxGroup;
         public float damage;
 
@@ -245,7 +241,7 @@ namespace RoR2
                 foreach (OverlapInfo hit in hitList)
                     hit.hurtBox.healthComponent.TakeDamage(new DamageInfo
                     {
-                        attacker = attacker, inflictor = inflictor, damage = damage, position = hit.hitPosition, force = hit.pushDirection,
+                        attacker = attacker, damage = damage, position = hit.hitPosition, force = hit.pushDirection,
                     });
                 return;
             }

@@ -36,7 +36,6 @@ namespace RoR2.Networking
             ProjectileManager.RegisterServerHandlers();
             OverlapAttack.RegisterServerHandlers();
             EffectManager.RegisterServerHandlers();
-            PointSoundManager.RegisterServerHandlers();
             RttManager.RegisterHandlers(NetworkServer.RegisterHandler);
             NetworkServer.onDisconnect += OnServerDisconnect;
             onStartServerGlobal?.Invoke();

@@ -360,7 +360,6 @@ namespace RoR2.Projectile
         public bool destroyOnEnemy = true;
         public bool destroyOnWorld = true;
         public float blastRadius = 4f;
-        public float blastDamageCoefficient = 1f;
         public EffectIndex explosionEffect = EffectIndex.Explosion;
         public EffectIndex impactEffect = EffectIndex.HitSpark;
         public NetworkSoundEventIndex explosionSound = NetworkSoundEventIndex.Explosion;
@@ -391,10 +390,9 @@ namespace RoR2.Projectile
             new BlastAttack
             {
                 attacker = controller.owner,
-                inflictor = gameObject,
                 position = position,
                 radius = blastRadius,
-                baseDamage = controller.damage * blastDamageCoefficient,
+                baseDamage = controller.damage,
                 impactEffect = impactEffect,
             }.Fire();
             EffectManager.SpawnEffect(explosionEffect, new EffectData { origin = position }, true);
@@ -406,8 +404,6 @@ namespace RoR2.Projectile
     /// <summary>Fires its overlap attack every step on the server, hitting each target once as it passes through.</summary>
     public class ProjectileOverlapAttack : MonoBehaviour
     {
-        public float damageCoefficient = 1f;
-
         private OverlapAttack attack;
 
         private void Start()
@@ -416,9 +412,8 @@ namespace RoR2.Projectile
             attack = new OverlapAttack
             {
                 attacker = controller.owner,
-                inflictor = gameObject,
                 hitBoxGroup = GetComponent<HitBoxGroup>(),
-                damage = controller.damage * damageCoefficient,
+                damage = controller.damage,
             };
         }
 

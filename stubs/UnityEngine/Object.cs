@@ -23,7 +23,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => instanceId;
-        public override string ToString() => name;
 
         public static void Destroy(Object obj) => Engine.QueueDestroy(obj);
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);

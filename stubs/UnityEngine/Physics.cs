@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's physics: sphere, axis-aligned box and capsule (as sphere) colliders, ray and
 // sphere casts, overlaps, the layer collision matrix, and a plain step that moves non-kinematic bodies by their
-// velocity and sends OnCollisionEnter/OnTriggerEnter for each collider newly touched. No collision response.
+// velocity and sends it OnCollisionEnter/OnTriggerEnter for each collider newly touched. No collision response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +25,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
         public Collider collider;
     }
@@ -55,9 +54,8 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool isTrigger;
-        public Vector3 center;
 
-        internal Vector3 worldCenter => transform.TransformPoint(center);
+        internal Vector3 worldCenter => transform.position;
         internal float MaxScale
         {
             get
@@ -236,7 +234,7 @@ namespace UnityEngine
                 // A ray does not hit a collider it starts inside.
                 if (c.Cast(origin, direction, 0f, maxDistance, out float distance, out Vector3 normal) && distance > 0f
                     && (!hitInfo.collider || distance < hitInfo.distance))
-                    hitInfo = new RaycastHit { collider = c, distance = distance, normal = normal, point = origin + direction * distance };
+                    hitInfo = new RaycastHit { collider = c, distance = distance, point = origin + direction * distance };
             }
             return hitInfo.collider;
         }
@@ -252,7 +250,7 @@ namespace UnityEngine
                 if (c.Cast(origin, direction, radius, maxDistance, out float distance, out Vector3 normal))
                     results[count++] = new RaycastHit
                     {
-                        collider = c, distance = distance, normal = normal, point = origin + direction * distance - normal * radius
+                        collider = c, distance = distance, point = origin + direction * distance - normal * radius
                     };
             }
             return count;
@@ -261,7 +259,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => (c.ClosestPoint(position) - position).magnitude <= radius).ToArray();
 
-        /// <summary>Moves each non-kinematic body, sweeping its collider, and sends the messages of new touches.</summary>
+        /// <summary>Moves each non-kinematic body, sweeping its collider, and sends it the messages of new touches.</summary>
         internal static void Simulate(float deltaTime)
         {
             foreach (Rigidbody body in Engine.Live<Rigidbody>())
@@ -307,16 +305,10 @@ namespace UnityEngine
                     if (self.isTrigger || hit.collider.isTrigger)
                     {
                         Send(body.gameObject, "OnTriggerEnter", hit.collider);
-                        Send(hit.collider.gameObject, "OnTriggerEnter", self);
                         continue;
                     }
-                    ContactPoint contact = new ContactPoint
-                    {
-                        point = origin + direction * hit.distance - hit.normal * radius,
-                        normal = hit.normal,
-                    };
-                    Send(body.gameObject, "OnCollisionEnter", new Collision(hit.collider, contact));
-                    Send(hit.collider.gameObject, "OnCollisionEnter", new Collision(self, new ContactPoint { point = contact.point, normal = -contact.normal }));
+                    Send(body.gameObject, "OnCollisionEnter",
+                        new Collision(hit.collider, new ContactPoint { point = origin + direction * hit.distance - hit.normal * radius, normal = hit.normal }));
                 }
             }
         }
