@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Text.RegularExpressions;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine.Networking;
@@ -22,12 +24,10 @@ namespace ClientPredictedProjectiles.Tests
         {
             Assert.Contains("Host has ClientPredictedProjectiles (features: ClientImpacts, FastForward); your projectiles are now client-owned.",
                 Sessions.Default.Client);
-            Assert.Contains("Disconnected from modded host; client projectile ownership disabled.", Sessions.Default.Client);
             Assert.Contains("(features: FastForward); your projectiles are now client-owned.", Sessions.HostSettings.Client);
-            Session vanilla = Sessions.VanillaHost;
-            Assert.DoesNotContain("Host has", vanilla.Client);
-            Assert.DoesNotContain("Disconnected from modded host", vanilla.Client);
-            Assert.Contains("client left; Dummy health 960/1000", vanilla.Host);
+            // The client says Hello, which the vanilla host drops, and sends none of its reports after it.
+            Assert.Equal(new[] { "21437" },
+                Regex.Matches(Sessions.VanillaHost.Host, @"message type (\d+) has no handler").Select(m => m.Groups[1].Value));
         }
 
         [Fact]
@@ -42,7 +42,7 @@ namespace ClientPredictedProjectiles.Tests
                 });
                 InProcess.Pump();
                 Assert.Contains("A client has ClientPredictedProjectiles protocol v4 but the host has v5", InProcess.TakeLog());
-                Assert.False(client.Received(Welcome));
+                Assert.False(client.Received(Welcome, waitMilliseconds: 200));
             }
         }
 

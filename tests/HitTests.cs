@@ -37,12 +37,24 @@ namespace ClientPredictedProjectiles.Tests
         public void TheClientsShotsRunLocallyWithDamageAndSendsBlocked()
         {
             string client = Sessions.Default.Client;
-            Assert.Contains("[game] effect Explosion at (0.00, 1.00, 13.70)", client); // its rocket explodes at the dummy
             Assert.Contains("[sandbox] blocked network send", client); // its saw's hits are not sent as the game would
             Assert.DoesNotContain(" took ", client);
             string beacons = Sessions.Beacons.Client;
             Assert.Equal(3, Session.Count(beacons, "Beacon: ProjectileController.OnCollisionEnter threw while simulated locally"));
             Assert.Contains("Beacon keeps failing when simulated locally; using plain prediction for it for the rest of this session.", beacons);
+        }
+
+        [Fact]
+        public void TheOwnRocketExplodesLocallyAtTheDummyWithItsEffectAndSound()
+        {
+            using (InProcess.FireRocket(out _, out _))
+            {
+                InProcess.Step(50);
+                // The host is a raw peer that replays nothing, so only the local copy can have exploded.
+                string log = InProcess.TakeLog();
+                Assert.Contains("[game] effect Explosion at (0.00, 1.00, 13.70)", log);
+                Assert.Contains("[game] sound Explosion at (0.00, 1.00, 13.70)", log);
+            }
         }
 
         [Fact]
@@ -61,25 +73,11 @@ namespace ClientPredictedProjectiles.Tests
         public void TheOwnerGetsNoEchoAndTheHostTakesOverWhenItStopsSimulating()
         {
             Session session = Sessions.Default;
+            // The client plays its own shots' effects and sounds once, from its local copies; the host plays its replays.
             Assert.Equal(Session.Count(session.Host, "[game] effect"), Session.Count(session.Client, "[game] effect"));
-            Assert.Contains("host takes over: owner no longer simulates it", Sessions.Beacons.Host);
-        }
-
-        [Fact]
-        public void ALocalExplosionPlaysItsSoundWithoutSendingIt()
-        {
-            Session session = Sessions.Default;
-            // The client's rocket explodes at the dummy; the host plays its own replay of it, not the client's.
-            Assert.Equal(1, Session.Count(session.Client, "[game] sound Explosion at (0.00, 1.00, 13.70)"));
             Assert.Equal(1, Session.Count(session.Host, "[game] sound Explosion at (0.00, 1.00, 13.70)"));
-        }
-
-        [Fact]
-        public void TheHostsReplayPlaysItsSoundForEveryoneButTheShooter()
-        {
-            Session session = Sessions.Default;
-            Assert.Contains("[game] sound Explosion at (0.00, 1.00, 13.70)", session.Host);
             Assert.Equal(Session.Count(session.Host, "[game] sound"), Session.Count(session.Client, "[game] sound"));
+            Assert.Contains("host takes over: owner no longer simulates it", Sessions.Beacons.Host);
         }
 
         [Fact]
@@ -154,34 +152,58 @@ namespace ClientPredictedProjectiles.Tests
         }
 
         [Fact]
-        public void DamageIsBlockedInsideAClientScopeOnly()
+        public void InsideAClientsLocalSimulationDamageSpawnsChildShotsWarningsAndEffectBroadcastsAreBlockedOrKeptLocal()
         {
             InProcess.Start();
             HealthComponent dummy = InProcess.Find("Dummy").GetComponent<HealthComponent>();
-            float Hit()
+            float health = dummy.health;
+            GameObject Spawnable() => new GameObject("TestSpawn").AddComponent<NetworkIdentity>().gameObject;
+            (GameObject, bool) Act()
             {
-                float before = dummy.health;
                 dummy.TakeDamage(new DamageInfo { damage = 1f });
-                return before - dummy.health;
+                GameObject spawned = Spawnable();
+                NetworkServer.Spawn(spawned);
+                bool spawnedWithAuthority = NetworkServer.SpawnWithClientAuthority(Spawnable(), null);
+                RoR2.Projectile.ProjectileManager.instance.FireProjectile(new RoR2.Projectile.FireProjectileInfo
+                {
+                    projectilePrefab = InProcess.Prefab("Rocket"), position = new Vector3(50f, 1f, 0f), rotation = Quaternion.identity,
+                    owner = InProcess.Find("ClientBody"),
+                });
+                Debug.LogWarning("test warning");
+                EffectManager.SpawnEffect(EffectIndex.HitSpark, new EffectData { origin = new Vector3(50f, 1f, 0f) }, true);
+                return (spawned, spawnedWithAuthority);
             }
 
-            Sandbox.depth = 1;
-            Assert.Equal(0f, Hit());
-            Sandbox.depth = 0;
-            Assert.Contains("[sandbox] blocked HealthComponent.TakeDamage", InProcess.TakeLog());
-            Assert.Equal(1f, Hit());
-            using (InProcess.Host(out _))
+            using (InProcess.Client(out RawPeer host))
             {
-                Sandbox.depth = 1;
-                try
-                {
-                    Assert.Equal(1f, Hit());
-                }
-                finally
-                {
-                    Sandbox.depth = 0;
-                }
+                (GameObject spawned, bool spawnedWithAuthority) = (null, true);
+                InProcess.InsideLocalSimulation(() => (spawned, spawnedWithAuthority) = Act());
+                InProcess.Pump();
+                string log = InProcess.TakeLog();
+                Assert.Equal(health, dummy.health);
+                Assert.Contains("[sandbox] blocked HealthComponent.TakeDamage", log);
+                Assert.False(spawned || spawnedWithAuthority);
+                Assert.Contains("[sandbox] blocked child projectile Rocket", log);
+                Assert.DoesNotContain("fired Rocket", log);
+                Assert.DoesNotContain("test warning", log);
+                Assert.Contains("[game] effect HitSpark at (50.00, 1.00, 0.00)", log);
+                Assert.DoesNotContain("blocked network send", log); // the effect was never sent
+
+                (spawned, spawnedWithAuthority) = Act();
+                InProcess.Pump();
+                log = InProcess.TakeLog();
+                Assert.Equal(health - 1f, dummy.health);
+                Assert.True(spawned && spawnedWithAuthority);
+                Assert.NotEqual(0u, spawned.GetComponent<NetworkIdentity>().netId.Value);
+                Assert.Contains("fired Rocket as prediction", log);
+                Assert.Contains("[Warning: Unity Log] test warning", log);
+                Assert.True(host.Received(52)); // the effect
+                Object.Destroy(spawned);
             }
+            // A host runs the damage of a scope for real.
+            using (InProcess.Host(out _))
+                InProcess.InsideLocalSimulation(() => dummy.TakeDamage(new DamageInfo { damage = 1f }));
+            Assert.Equal(health - 2f, dummy.health);
         }
     }
 }

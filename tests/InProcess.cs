@@ -95,6 +95,44 @@ namespace ClientPredictedProjectiles.Tests
             });
         }
 
+        /// <summary>Connects as a client to a modded host and fires a rocket from its body towards the dummy.</summary>
+        public static IDisposable FireRocket(out RawPeer host, out ProjectileController prediction)
+        {
+            IDisposable session = Client(out host);
+            try
+            {
+                HandshakeTests.SendWelcome(host);
+                Pump();
+                ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+                {
+                    projectilePrefab = Prefab("Rocket"), position = new Vector3(0f, 1f, 1.5f), rotation = Quaternion.identity,
+                    owner = Find("ClientBody"), damage = 20f,
+                });
+                Step(1);
+                prediction = Engine.Live<ProjectileController>().Single(c => c.isPrediction);
+                return session;
+            }
+            catch
+            {
+                session.Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>Runs the action as a client's local simulation of a shot runs, and leaves it however the action ends.</summary>
+        public static void InsideLocalSimulation(Action action)
+        {
+            Sandbox.depth++;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Sandbox.depth--;
+            }
+        }
+
         private static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -164,9 +202,15 @@ namespace ClientPredictedProjectiles.Tests
             socket.GetStream().Write(writer.ToArray());
         }
 
-        public bool Received(short msgType)
+        /// <summary>Whether a message of the type came, waiting for it up to the given time.</summary>
+        public bool Received(short msgType, int waitMilliseconds = 5000)
         {
-            lock (received) return received.Contains(msgType);
+            DateTime until = DateTime.UtcNow.AddMilliseconds(waitMilliseconds);
+            lock (received)
+            {
+                while (!received.Contains(msgType) && DateTime.UtcNow < until) Monitor.Wait(received, 20);
+                return received.Contains(msgType);
+            }
         }
 
         public void Dispose() => socket.Close();

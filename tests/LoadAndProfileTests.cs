@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
-using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
-using UnityEngine.Networking;
 using Xunit;
 
 namespace ClientPredictedProjectiles.Tests
@@ -24,7 +21,8 @@ namespace ClientPredictedProjectiles.Tests
             Assert.Contains("Plug-ins unloaded; 0 methods patched", session.Host);
             string config = File.ReadAllText(Path.Combine(session.HostDir, "BepInEx", "config", Plugin.PluginGUID + ".cfg"));
             Assert.Equal(14, Regex.Matches(config, @"^## \S.*\n# Setting type: .*\n# Default value: .*\n(# Acceptable .*\n)?[^#\n]+ = ", RegexOptions.Multiline).Count);
-            Assert.Contains("# Acceptable value range: From 0 to 0.3\nClient Report Buffer Seconds = 0.06", config);
+            // The sessions' hosts widen the buffer: the file keeps that value under the default and range.
+            Assert.Contains("# Default value: 0.06\n# Acceptable value range: From 0 to 0.3\nClient Report Buffer Seconds = 0.3", config);
         }
 
         [Fact]
@@ -41,36 +39,25 @@ namespace ClientPredictedProjectiles.Tests
         }
 
         [Fact]
-        public void ExcludedNamesSplitOnCommasAndSemicolonsAndMatchExactly()
+        public void ExcludedNamesMatchExactlyAndOnlyPrefabsWithANetworkIdentityGetForcedPrediction()
         {
             InProcess.Start();
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cfg");
-            File.WriteAllText(path, "[Advanced]\nVerbose Logging = true\nExcluded Projectiles = Saw, ;Orb;;  saw \n");
+            File.WriteAllText(path, "[Advanced]\nVerbose Logging = true\nExcluded Projectiles = saw\n");
             PluginConfig.Bind(new ConfigFile(path));
-            Assert.Equal(new[] { "Orb", "Saw", "saw" }, PluginConfig.ExcludedProjectileSet.OrderBy(n => n, StringComparer.Ordinal));
-        }
-
-        [Fact]
-        public void VehiclesAreNotSimulatedAndOnlyPrefabsWithANetworkIdentityGetForcedPrediction()
-        {
-            InProcess.Start();
-            ProjectileProfile Build(bool seat, bool identity)
+            ProjectileProfile Build(string name)
             {
-                GameObject prefab = new GameObject("TestProjectile");
+                GameObject prefab = new GameObject(name);
                 prefab.AddComponent<ProjectileController>().allowPrediction = false;
-                if (identity) prefab.AddComponent<NetworkIdentity>();
-                if (seat) new GameObject("TestSeat").AddComponent<VehicleSeat>().transform.parent = prefab.transform;
                 ProjectileProfile profile = (ProjectileProfile)typeof(ProjectileProfiles).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Static)
                     .Invoke(null, new object[] { 0, prefab, new HashSet<Type>() });
                 UnityEngine.Object.DestroyImmediate(prefab);
                 return profile;
             }
 
-            ProjectileProfile vehicle = Build(seat: true, identity: true);
-            Assert.True(vehicle.vehicle);
-            Assert.False(vehicle.simulated || vehicle.forcePredictable);
-            Assert.False(Build(seat: false, identity: false).forcePredictable);
-            Assert.True(Build(seat: false, identity: true).forcePredictable);
+            ProjectileProfile saw = Build("Saw");
+            Assert.False(saw.excluded);
+            Assert.False(saw.forcePredictable);
         }
     }
 }

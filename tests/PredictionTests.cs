@@ -14,20 +14,21 @@ namespace ClientPredictedProjectiles.Tests
 {
     public class PredictionTests
     {
-        /// <summary>Connects as a client to a modded host and fires a rocket from its body towards the dummy.</summary>
-        private static IDisposable FireRocket(out RawPeer host, out ProjectileController prediction)
+        /// <summary>The host spawns a copy of the prediction's shot, as a rocket (asset 0) or grenade (asset 1) of the owner's.</summary>
+        private static ProjectileController SpawnHostCopy(RawPeer host, ProjectileController prediction, uint netId, int asset, uint owner)
         {
-            IDisposable session = InProcess.Client(out host);
-            HandshakeTests.SendWelcome(host);
-            InProcess.Pump();
-            ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+            host.Send(3, w =>
             {
-                projectilePrefab = InProcess.Prefab("Rocket"), position = new Vector3(0f, 1f, 1.5f), rotation = Quaternion.identity,
-                owner = InProcess.Find("ClientBody"), damage = 20f,
+                w.WritePackedUInt32(netId);
+                w.WritePackedUInt32((uint)asset);
+                w.Write(prediction.transform.position);
+                w.Write(Quaternion.identity);
+                w.Write(false);
+                w.WritePackedUInt32(owner);
+                w.WritePackedUInt32(prediction.predictionId);
             });
-            InProcess.Step(1);
-            prediction = Engine.Live<ProjectileController>().Single(c => c.isPrediction);
-            return session;
+            InProcess.Pump();
+            return ClientScene.FindLocalObject(new NetworkInstanceId(netId)).GetComponent<ProjectileController>();
         }
 
         private static Dictionary<ushort, ProjectileController> Predictions() =>
@@ -89,7 +90,7 @@ namespace ClientPredictedProjectiles.Tests
         [Fact]
         public void TheGhostBlendsAfterFiveDivergedStepsNotFour()
         {
-            using (FireRocket(out _, out ProjectileController prediction))
+            using (InProcess.FireRocket(out _, out ProjectileController prediction))
             {
                 prediction.GetComponent<Rigidbody>().velocity = Vector3.zero;
                 ProjectileGhostController ghost = prediction.ghost;
@@ -139,36 +140,41 @@ namespace ClientPredictedProjectiles.Tests
         [Fact]
         public void PairingNeedsTheSameOwnerAndPrefab()
         {
-            using (FireRocket(out RawPeer host, out ProjectileController prediction))
+            using (InProcess.FireRocket(out RawPeer host, out ProjectileController prediction))
             {
                 ProjectileGhostController ghost = prediction.ghost;
-                void Spawn(uint netId, int asset, uint owner) => host.Send(3, w =>
-                {
-                    w.WritePackedUInt32(netId);
-                    w.WritePackedUInt32((uint)asset);
-                    w.Write(prediction.transform.position);
-                    w.Write(Quaternion.identity);
-                    w.Write(false);
-                    w.WritePackedUInt32(owner);
-                    w.WritePackedUInt32(prediction.predictionId);
-                });
-                ProjectileController Copy(uint netId) => ClientScene.FindLocalObject(new NetworkInstanceId(netId)).GetComponent<ProjectileController>();
+                Assert.NotSame(ghost, SpawnHostCopy(host, prediction, 5001, asset: 1, owner: 2).ghost); // a grenade
+                Assert.NotSame(ghost, SpawnHostCopy(host, prediction, 5002, asset: 0, owner: 1).ghost); // the host's rocket
+                ProjectileController copy = SpawnHostCopy(host, prediction, 5003, asset: 0, owner: 2);
+                Assert.Same(ghost, copy.ghost);
+                Assert.Same(copy.transform, ghost.authorityTransform);
+            }
+        }
 
-                Spawn(5001, asset: 1, owner: 2); // the grenade
-                Spawn(5002, asset: 0, owner: 1); // the host's rocket
-                Spawn(5003, asset: 0, owner: 2);
+        [Fact]
+        public void ARejectedImpactShowsTheHiddenGhostAgainAndBlendsItToTheHostCopy()
+        {
+            using (InProcess.FireRocket(out RawPeer host, out ProjectileController prediction))
+            {
+                ushort id = prediction.predictionId;
+                ProjectileGhostController ghost = prediction.ghost;
+                MeshRenderer renderer = ghost.GetComponent<MeshRenderer>();
+                ProjectileController copy = SpawnHostCopy(host, prediction, 5004, asset: 0, owner: 2);
+                InProcess.Step(30);
+                Assert.False(prediction); // it ended at the dummy, where the host copy flies on
+                Assert.False(renderer.enabled);
+                host.Send(HandshakeTests.ImpactRejected, w => w.WritePackedUInt32(id));
                 InProcess.Pump();
-                Assert.NotSame(ghost, Copy(5001).ghost);
-                Assert.NotSame(ghost, Copy(5002).ghost);
-                Assert.Same(ghost, Copy(5003).ghost);
-                Assert.Same(Copy(5003).transform, ghost.authorityTransform);
+                Assert.True(renderer.enabled);
+                InProcess.Step(10);
+                Assert.InRange(Vector3.Distance(ghost.transform.position, copy.transform.position), 0f, 1f);
             }
         }
 
         [Fact]
         public void ARecordNeverMatchedExpiresAndGivesItsIdBack()
         {
-            using (FireRocket(out _, out ProjectileController prediction))
+            using (InProcess.FireRocket(out _, out ProjectileController prediction))
             {
                 ushort id = prediction.predictionId;
                 InProcess.Step(50);
@@ -182,9 +188,11 @@ namespace ClientPredictedProjectiles.Tests
         [Fact]
         public void OtherPlayersGhostsAreDrawnAheadButNeverThroughTheWall()
         {
-            // The host's rocket flies from z -30 towards the client and ends at the wall, whose face is at z -15.5.
-            List<Session.Draw> remote = Sessions.Default.Draws().Where(d => d.HostCopy?.z < -1f).ToList();
+            // The host's rockets fly from z -30 towards the client and end at the wall, whose face is at z -15.5. With
+            // 0.15 s latency they are drawn several metres ahead, so the wall is within reach for most of their flight.
+            List<Session.Draw> remote = Sessions.NoLocalSimulation.Draws().Where(d => d.HostCopy?.z < -15.5f).ToList();
             Assert.Contains(remote, d => d.Ghost.z > d.HostCopy.Value.z + 1f);
+            Assert.Contains(remote, d => d.Ghost.z > -16f); // the wall is within the ghost's reach
             Assert.All(remote, d => Assert.InRange(d.Ghost.z, d.HostCopy.Value.z, -15.5f));
         }
     }

@@ -60,8 +60,9 @@ namespace ClientPredictedProjectiles.Tests
         public static Session Beacons => Run("beacons", "", "--fire Beacon,Beacon,Beacon,Beacon", "", "");
         public static Session HostSettings => Run("host-settings", "", "--fire Rocket",
             "[Host]\nClient Owned Hit Detection = false\n[Advanced]\nExcluded Projectiles =  Saw ;Orb,, Pod \nLog Projectile Report = true", "");
-        public static Session NoLocalSimulation => Run("no-local-simulation", "--latency 0.15", "--latency 0.15 --fire Rocket,Pod",
-            "[Host]\nMax Fast Forward Seconds = 0.5", "[Client]\nSimulate Projectiles Locally = false");
+        /// <summary>Also the session with other players' shots drawn: the host fires enough rockets that the draws catch them.</summary>
+        public static Session NoLocalSimulation => Run("no-local-simulation", "--latency 0.15 --fire Rocket,Rocket,Rocket,Rocket",
+            "--latency 0.15 --fire Rocket,Pod --draw", "[Host]\nMax Fast Forward Seconds = 0.5", "[Client]\nSimulate Projectiles Locally = false");
 
         private static Session Run(string name, string hostArgs, string clientArgs, string hostConfig, string clientConfig)
         {
@@ -73,7 +74,8 @@ namespace ClientPredictedProjectiles.Tests
                 int port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
                 string root = Path.Combine(Path.GetTempPath(), "cpp-sessions", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                string hostDir = Prepare(Path.Combine(root, "host"), hostConfig);
+                // A wide report buffer, so that a client's Simulating message slowed by a busy machine still comes in time.
+                string hostDir = Prepare(Path.Combine(root, "host"), "[Host]\nClient Report Buffer Seconds = 0.3\n" + hostConfig);
                 string clientDir = Prepare(Path.Combine(root, "client"), clientConfig);
                 Task<string> host = Start(hostDir, $"host --port {port} {hostArgs}");
                 Task<string> client = Start(clientDir, $"client --port {port} {clientArgs}");
