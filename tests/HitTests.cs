@@ -158,12 +158,11 @@ namespace ClientPredictedProjectiles.Tests
             HealthComponent dummy = InProcess.Find("Dummy").GetComponent<HealthComponent>();
             float health = dummy.health;
             GameObject Spawnable() => new GameObject("TestSpawn").AddComponent<NetworkIdentity>().gameObject;
-            (GameObject, bool) Act()
+            void Act(GameObject spawned, GameObject spawnedWithAuthority)
             {
                 dummy.TakeDamage(new DamageInfo { damage = 1f });
-                GameObject spawned = Spawnable();
                 NetworkServer.Spawn(spawned);
-                bool spawnedWithAuthority = NetworkServer.SpawnWithClientAuthority(Spawnable(), null);
+                NetworkServer.SpawnWithClientAuthority(spawnedWithAuthority, null);
                 RoR2.Projectile.ProjectileManager.instance.FireProjectile(new RoR2.Projectile.FireProjectileInfo
                 {
                     projectilePrefab = InProcess.Prefab("Rocket"), position = new Vector3(50f, 1f, 0f), rotation = Quaternion.identity,
@@ -171,13 +170,12 @@ namespace ClientPredictedProjectiles.Tests
                 });
                 Debug.LogWarning("test warning");
                 EffectManager.SpawnEffect(EffectIndex.HitSpark, new EffectData { origin = new Vector3(50f, 1f, 0f) }, true);
-                return (spawned, spawnedWithAuthority);
             }
 
             using (InProcess.Client(out RawPeer host))
             {
-                (GameObject spawned, bool spawnedWithAuthority) = (null, true);
-                InProcess.InsideLocalSimulation(() => (spawned, spawnedWithAuthority) = Act());
+                GameObject spawned = Spawnable(), spawnedWithAuthority = Spawnable();
+                InProcess.InsideLocalSimulation(() => Act(spawned, spawnedWithAuthority));
                 InProcess.Pump();
                 string log = InProcess.TakeLog();
                 Assert.Equal(health, dummy.health);
@@ -189,7 +187,7 @@ namespace ClientPredictedProjectiles.Tests
                 Assert.Contains("[game] effect HitSpark at (50.00, 1.00, 0.00)", log);
                 Assert.DoesNotContain("blocked network send", log); // the effect was never sent
 
-                (spawned, spawnedWithAuthority) = Act();
+                Act(spawned = Spawnable(), spawnedWithAuthority = Spawnable());
                 InProcess.Pump();
                 log = InProcess.TakeLog();
                 Assert.Equal(health - 1f, dummy.health);
@@ -199,6 +197,7 @@ namespace ClientPredictedProjectiles.Tests
                 Assert.Contains("[Warning: Unity Log] test warning", log);
                 Assert.True(host.Received(52)); // the effect
                 Object.Destroy(spawned);
+                Object.Destroy(spawnedWithAuthority);
             }
             // A host runs the damage of a scope for real.
             using (InProcess.Host(out _))

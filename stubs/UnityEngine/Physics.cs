@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's physics: sphere, axis-aligned box and capsule (as sphere) colliders, ray and
 // sphere casts, overlaps, the layer collision matrix, and a plain step that moves non-kinematic bodies by their
-// velocity and sends it OnCollisionEnter/OnTriggerEnter for each collider newly touched. No collision response.
+// velocity and sends the moved body OnCollisionEnter/OnTriggerEnter for each collider newly touched. No collision
+// response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -259,7 +260,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => (c.ClosestPoint(position) - position).magnitude <= radius).ToArray();
 
-        /// <summary>Moves each non-kinematic body, sweeping its collider, and sends it the messages of new touches.</summary>
+        /// <summary>Moves each non-kinematic body, sweeping its collider, and sends the body the messages of new touches.</summary>
         internal static void Simulate(float deltaTime)
         {
             foreach (Rigidbody body in Engine.Live<Rigidbody>())
