@@ -200,11 +200,12 @@ internal sealed class PredictedGhostDriver : MonoBehaviour
     }
 
     /// <summary>
-    /// If no host copy exists yet, the ghost is left alone and keeps following whatever drives it.
+    /// If no host copy exists yet, or the ghost is already blending to it, the ghost is left alone and
+    /// keeps following whatever drives it.
     /// </summary>
     public void OnPredictionEnded(Vector3 position, Quaternion rotation)
     {
-        if (mode == Mode.Hidden || !ghost)
+        if (mode != Mode.Predicted || !ghost)
             return;
 
         if (!ghost.authorityTransform)

@@ -113,6 +113,21 @@ namespace ClientPredictedProjectiles.Tests
                 Assert.False(FollowsPredictionAfterDiverging(5));
                 Object.Destroy(authority);
             }
+
+            // A blend under way when the local copy ends goes on to the host copy, shown.
+            using (InProcess.FireRocket(out RawPeer host, out ProjectileController prediction))
+            {
+                prediction.GetComponent<Rigidbody>().velocity = Vector3.zero;
+                ProjectileGhostController ghost = prediction.ghost;
+                ProjectileController copy = SpawnHostCopy(host, prediction, 5005, asset: 0, owner: 2);
+                copy.transform.position += new Vector3(10f, 0f, 0f);
+                for (int i = 0; i < 20 && ghost.transform.position.x == 0f; i++)
+                    InProcess.Step(1); // until the ghost has begun to blend towards the host copy
+                Object.Destroy(prediction.gameObject);
+                InProcess.Step(10);
+                Assert.True(ghost.GetComponent<MeshRenderer>().enabled);
+                Assert.InRange(Vector3.Distance(ghost.transform.position, copy.transform.position), 0f, 1f);
+            }
         }
 
         [Fact]
@@ -159,6 +174,7 @@ namespace ClientPredictedProjectiles.Tests
                 ushort id = prediction.predictionId;
                 ProjectileGhostController ghost = prediction.ghost;
                 MeshRenderer renderer = ghost.GetComponent<MeshRenderer>();
+                InProcess.Step(7); // the host copy arrives shortly before the local copy ends, too soon to be judged diverged
                 ProjectileController copy = SpawnHostCopy(host, prediction, 5004, asset: 0, owner: 2);
                 InProcess.Step(30);
                 Assert.False(prediction); // it ended at the dummy, where the host copy flies on
