@@ -39,7 +39,7 @@ namespace ClientPredictedProjectiles
         {
             // With no component, the key is just the kind byte, so every component-less attack of
             // one kind shares a key.
-            if (!(bool)component) return (byte)kind;
+            if (!component) return (byte)kind;
             int id = component.GetInstanceID();
             if (!componentKeyCache.TryGetValue(id, out int componentPart))
             {
@@ -75,7 +75,7 @@ namespace ClientPredictedProjectiles
             // client impacts and the projectile carries a nonzero prediction id.
             return Sandbox.depth > 0 && !NetworkServer.active
                 && NetProtocol.HostAllowsClientImpacts
-                && (bool)frame.controller && frame.controller.predictionId != 0;
+                && frame.controller && frame.controller.predictionId != 0;
         }
 
         #region blast
@@ -307,7 +307,7 @@ namespace ClientPredictedProjectiles
                 frame = ownedScopes.Peek();
                 // A late frame has no tracker, so it never drives hit replacement; it only
                 // excludes its owner from effects.
-                return frame.lateOwner == null && (bool)frame.tracker && frame.tracker.ClientDecides;
+                return frame.lateOwner == null && frame.tracker && frame.tracker.ClientDecides;
             }
             frame = default;
             return false;

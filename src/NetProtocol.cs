@@ -197,7 +197,7 @@ namespace ClientPredictedProjectiles
 
             // Uses the transport directly with the exact written length from Position; AsArray may
             // be longer than the message.
-            if (!conn.TransportSend(writer.AsArray(), (int)writer.Position, channel, out var error))
+            if (!conn.TransportSend(writer.AsArray(), writer.Position, channel, out var error))
             {
                 Plugin.Log.LogWarning($"Failed to send handshake (error {error}); staying vanilla for this session.");
             }

@@ -339,7 +339,7 @@ namespace ClientPredictedProjectiles
                 {
                     MethodBase callee = method.Module.ResolveMethod(token, genericArgs, null);
 
-                    if (callee == (MethodBase)networkServerActiveGetter || callee == (MethodBase)isServerGetter)
+                    if (callee == networkServerActiveGetter || callee == isServerGetter)
                     {
                         return true;
                     }
