@@ -30,8 +30,7 @@ namespace ClientPredictedProjectiles
             writer.WritePackedUInt32((uint)hits.Count);
             foreach (HitRecord hit in hits)
             {
-                HurtBoxReference reference = hit.hurtBox;
-                reference.Write(writer);
+                hit.hurtBox.Write(writer);
                 writer.Write(hit.localPosition);
                 writer.Write(hit.direction);
                 writer.Write(hit.hitOrigin);

@@ -310,7 +310,6 @@ namespace ClientPredictedProjectiles
             Collider collider;
             Vector3 hostReference;
             Vector3 estimated;
-            float speed;
 
             if (report.hitHurtBox)
             {
@@ -340,7 +339,7 @@ namespace ClientPredictedProjectiles
                 }
             }
 
-            speed = Mathf.Max(rb ? rb.velocity.magnitude : 0f, report.velocity.magnitude);
+            float speed = Mathf.Max(rb ? rb.velocity.magnitude : 0f, report.velocity.magnitude);
             // E.g. tolerance 1 m, shot at 40 m/s, still target: 1 + 10 = 11 m allowed between the
             // report and the host copy.
             float tolerance = PluginConfig.ImpactTolerance.Value + speed * 0.25f + targetSpeed * (rtt + 0.3f);

@@ -179,9 +179,8 @@ namespace ClientPredictedProjectiles
                 hitResults?.Add(info.hurtBox);
             }
 
-            int hitCount = hits.Count;
             processHits(attack, hits);
-            return hitCount > 0;
+            return true;
         }
 
         [HarmonyPatch(typeof(OverlapAttack), "ProcessHits")]

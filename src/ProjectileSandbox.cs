@@ -104,9 +104,7 @@ namespace ClientPredictedProjectiles
 
             // Every child of the root, inactive ones included, maps to the same mark, so
             // components on child objects resolve to the projectile's frame too.
-            Transform[] transforms = root.GetComponentsInChildren<Transform>(true);
-
-            foreach (Transform transform in transforms)
+            foreach (Transform transform in root.GetComponentsInChildren<Transform>(true))
             {
                 int id = transform.gameObject.GetInstanceID();
 

@@ -78,15 +78,12 @@ namespace ClientPredictedProjectiles
             {
                 // The private timers are changed through refs so the component's own fields
                 // advance.
-                ref float stopwatch = ref Access.SimpleStopwatch(simple);
-                stopwatch += t;
-                ref float oscillation = ref Access.SimpleOscillationStopwatch(simple);
-                oscillation += t;
+                Access.SimpleStopwatch(simple) += t;
+                Access.SimpleOscillationStopwatch(simple) += t;
             }
             foreach (var component in obj.GetComponents<ProjectileImpactExplosion>())
             {
-                ref float stopwatch = ref Access.ImpactExplosionStopwatch(component);
-                stopwatch += t;
+                Access.ImpactExplosionStopwatch(component) += t;
             }
         }
     }
