@@ -467,7 +467,7 @@ namespace ClientPredictedProjectiles
         /// <summary>
         /// Hit points the owner reported for this blast; empty when no report has matched it yet.
         /// </summary>
-        public RoR2.BlastAttack.HitPoint[] TakeBlastHits(BlastAttack blast, int attackKey)
+        public BlastAttack.HitPoint[] TakeBlastHits(BlastAttack blast, int attackKey)
         {
             AttackReportMessage report = TakeAttackReport(AttackKind.Blast, attackKey, blast, blast.position, blast.radius);
             return ToBlastHits(report, blast.position, blast.radius);

@@ -206,7 +206,7 @@ namespace ClientPredictedProjectiles
         private static void ResetClientState()
         {
             if (HostHasMod)
-                Plugin.Log.LogInfo($"Disconnected from modded host; client projectile ownership disabled.");
+                Plugin.Log.LogInfo("Disconnected from modded host; client projectile ownership disabled.");
 
             HostHasMod = false;
             HostFlags = HostFeatures.None;

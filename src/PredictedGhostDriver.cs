@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using RoR2.Networking;
 using RoR2.Projectile;
 using UnityEngine;
 
@@ -25,10 +27,10 @@ internal sealed class PredictedGhostDriver : MonoBehaviour
     private float authorityFirstSeen = -1f;
 
     private Mode mode;
-    private readonly System.Collections.Generic.List<Renderer> hiddenRenderers = new();
-    private readonly System.Collections.Generic.List<Light> hiddenLights = new();
-    private readonly System.Collections.Generic.List<TrailRenderer> stoppedTrails = new();
-    private readonly System.Collections.Generic.List<ParticleSystem> stoppedParticles = new();
+    private readonly List<Renderer> hiddenRenderers = new();
+    private readonly List<Light> hiddenLights = new();
+    private readonly List<TrailRenderer> stoppedTrails = new();
+    private readonly List<ParticleSystem> stoppedParticles = new();
     private bool simulatedLocally;
     private int divergedFrames;
     private float blendStart;
@@ -175,8 +177,8 @@ internal sealed class PredictedGhostDriver : MonoBehaviour
             transmitInterval = netTransform.positionTransmitInterval * netTransform.interpolationFactor;
         }
 
-        var nms = RoR2.Networking.NetworkManagerSystem.singleton;
-        var rtt = nms ? nms.filteredClientRttFixed : 0f;
+        var networkManager = NetworkManagerSystem.singleton;
+        var rtt = networkManager ? networkManager.filteredClientRttFixed : 0f;
 
         // Locally simulated shots are replayed by the host one report buffer late, so the full
         // round trip plus that buffer separates the two paths.

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using RoR2;
+using RoR2.Audio;
 using RoR2.Orbs;
 using RoR2.Projectile;
 using UnityEngine;
@@ -374,8 +375,8 @@ namespace ClientPredictedProjectiles
                 }
             }
 
-            var scopeHandle = new HarmonyMethod(AccessTools.Method(typeof(Sandbox), nameof(ScopePrefix))) { priority = Priority.First };
-            var scopeCleanup = new HarmonyMethod(AccessTools.Method(typeof(Sandbox), nameof(ScopeFinalizer))) { priority = Priority.Last };
+            var scopePrefix = new HarmonyMethod(AccessTools.Method(typeof(Sandbox), nameof(ScopePrefix))) { priority = Priority.First };
+            var scopeFinalizer = new HarmonyMethod(AccessTools.Method(typeof(Sandbox), nameof(ScopeFinalizer))) { priority = Priority.Last };
             var serverChecks = new HarmonyMethod(AccessTools.Method(typeof(Sandbox), nameof(ServerCheckTranspiler)));
             int patched = 0;
             int skipped = 0;
@@ -404,7 +405,7 @@ namespace ClientPredictedProjectiles
                         // The transpiler is attached only when the body reads a server check, and
                         // scope prefix and finalizer only on Unity message methods, so a method
                         // may get either or both.
-                        Plugin.Harmony.Patch(method, prefix: scope ? scopeHandle : null, transpiler: UsesServerChecks(method) ? serverChecks : null, finalizer: scope ? scopeCleanup : null);
+                        Plugin.Harmony.Patch(method, prefix: scope ? scopePrefix : null, transpiler: UsesServerChecks(method) ? serverChecks : null, finalizer: scope ? scopeFinalizer : null);
                         ++patched;
                     }
                     catch (Exception exception)
@@ -758,21 +759,21 @@ namespace ClientPredictedProjectiles
             }
         }
 
-        [HarmonyPatch(typeof(RoR2.Audio.PointSoundManager), nameof(RoR2.Audio.PointSoundManager.EmitSoundServer))]
+        [HarmonyPatch(typeof(PointSoundManager), nameof(PointSoundManager.EmitSoundServer))]
         private static class SoundGate
         {
-            private static readonly FieldInfo sharedMessageField = AccessTools.Field(typeof(RoR2.Audio.PointSoundManager), "sharedMessage");
-            private static readonly FieldInfo channelField = AccessTools.Field(typeof(RoR2.Audio.PointSoundManager), "channel");
+            private static readonly FieldInfo sharedMessageField = AccessTools.Field(typeof(PointSoundManager), "sharedMessage");
+            private static readonly FieldInfo channelField = AccessTools.Field(typeof(PointSoundManager), "channel");
 
             /// <summary>
             /// A client's local copy plays its sound without sending it; the host skips the owner who already
             /// played it.
             /// </summary>
-            private static bool Prefix(RoR2.Audio.NetworkSoundEventIndex networkSoundEventIndex, Vector3 position)
+            private static bool Prefix(NetworkSoundEventIndex networkSoundEventIndex, Vector3 position)
             {
                 if (Blocking)
                 {
-                    RoR2.Audio.PointSoundManager.EmitSoundLocal(networkSoundEventIndex, position);
+                    PointSoundManager.EmitSoundLocal(networkSoundEventIndex, position);
 
                     return false;
                 }
@@ -784,7 +785,7 @@ namespace ClientPredictedProjectiles
                     return true;
                 }
 
-                RoR2.Audio.PointSoundManager.EmitSoundMessage message = (RoR2.Audio.PointSoundManager.EmitSoundMessage)sharedMessageField.GetValue(null);
+                PointSoundManager.EmitSoundMessage message = (PointSoundManager.EmitSoundMessage)sharedMessageField.GetValue(null);
                 message.soundIndex = networkSoundEventIndex;
                 message.position = position;
                 int channel = ((QosChannelIndex)channelField.GetValue(null)).intVal;
@@ -793,11 +794,11 @@ namespace ClientPredictedProjectiles
                 {
                     if (connection != null && connection.isReady && connection != excluded)
                     {
-                        connection.SendByChannel(RoR2.Audio.PointSoundManager.msgType, message, channel);
+                        connection.SendByChannel(PointSoundManager.msgType, message, channel);
                     }
                 }
 
-                RoR2.Audio.PointSoundManager.EmitSoundLocal(networkSoundEventIndex, position);
+                PointSoundManager.EmitSoundLocal(networkSoundEventIndex, position);
 
                 return false;
             }

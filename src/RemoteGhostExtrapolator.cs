@@ -59,8 +59,8 @@ namespace ClientPredictedProjectiles
             lastPosition = hostPosition;
             hasSample = true;
 
-            var connection = NetworkManagerSystem.singleton;
-            var rtt = connection ? connection.filteredClientRttFixed : 0f;
+            var networkManager = NetworkManagerSystem.singleton;
+            var rtt = networkManager ? networkManager.filteredClientRttFixed : 0f;
             var sendInterval = networkTransform
                 ? networkTransform.positionTransmitInterval * networkTransform.interpolationFactor
                 : 1f / 30f;
