@@ -19,7 +19,7 @@ namespace ClientPredictedProjectiles
         public static int CollisionMask(int layer)
         {
             // Out-of-range layers get ~4, every layer but layer 2.
-            if (layer < 0 || layer > 31) return -5; // every layer but layer 2
+            if (layer < 0 || layer > 31) return Physics.DefaultRaycastLayers; // every layer but layer 2
             if (!maskCached[layer])
             {
                 int mask = 0;

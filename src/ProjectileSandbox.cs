@@ -319,7 +319,7 @@ namespace ClientPredictedProjectiles
             // below filters out.
             for (int i = 0; i + 4 < code.Length; ++i)
             {
-                if (code[i] != 0x28 && code[i] != 0x6f) // call / callvirt
+                if (code[i] != OpCodes.Call.Value && code[i] != OpCodes.Callvirt.Value)
                 {
                     continue;
                 }

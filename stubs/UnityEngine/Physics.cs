@@ -198,6 +198,8 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public const int DefaultRaycastLayers = ~(1 << 2); // every layer but layer 2
+
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
         private static readonly bool[,] ignoredLayers = new bool[32, 32];
